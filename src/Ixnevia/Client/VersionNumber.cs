@@ -1,0 +1,26 @@
+using System;
+
+namespace Ixnevia.Client
+{
+#pragma warning disable 0436
+	/// <summary>
+	/// These constants must agree with one another. VERSION_NUMBER joins MAJ.MIN.REL.BLD,
+	/// VERSION_NUMBER_SHORT drops BLD, and Version parses the full string.
+	/// </summary>
+	[System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Maintainability", "CA1052:StaticHolderTypesShouldBeSealed", Scope = "type", Target = "Ixnevia.Client.VersionNumber", Justification = "Must match maintained expanderhead/tail versions")]
+	internal class VersionNumber
+	{
+		public const string VERSION_MAJ = "0";
+		public const string VERSION_MIN = "300";
+		public const string VERSION_REL = "0";
+		public const string VERSION_BLD = "11";
+		public const string VERSION_NUMBER = "0.300.0.11";
+		public const string VERSION_NUMBER_SHORT = "0.300.0";
+		public const string COMPANY_NAME = "Ixnevia LTD";
+		public const string COPYRIGHT = "Copyright Ixnevia © 2026";
+		public const string PRODUCT_NAME = "Ixnevia";
+		public const string ASSEMBLY_CONFIGURATION = "Release";
+		public static readonly Version Version = new Version("0.300.0.11");
+	}
+#pragma warning restore 0436
+} // namespace Ixnevia.Client

@@ -1,0 +1,10 @@
+namespace LorreTo.Model
+{
+	/// <summary>
+	/// Holds the power plan as a plain public field.
+	/// </summary>
+	public class SystemGeneralInfo
+	{
+		public string PowerPlan;
+	}
+}
