@@ -1,6 +1,13 @@
 namespace LorreTo.Utils
 {
 	/// <summary>
+	/// The non-generic base of the one-item holder.
+	/// </summary>
+	public abstract class Tuple35
+	{
+	}
+
+	/// <summary>
 	/// Mutable one- and two-item holders with settable items.
 	/// </summary>
 	public class Tuple35<T1> : Tuple35
