@@ -133,7 +133,12 @@ namespace LorreTo
 				{
 					try
 					{
-						ixneviaProcess.WaitForExit();
+						// Polled: Mono's WaitForExit returns at once for a process that is not its child.
+						while (!ixneviaProcess.HasExited)
+						{
+							Thread.Sleep(500);
+						}
+
 						s_Logger.LogWarning("Ixnevia process terminated, shutting down...");
 						ShouldStop = true;
 						// Delay self kill, holding the log file locks for a while
