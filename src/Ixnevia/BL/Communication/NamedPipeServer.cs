@@ -14,6 +14,7 @@ namespace IxneVia.BL.Communication
 		private readonly string m_PipeName;
 		private readonly List<NamedPipeConnection> m_Connections = new List<NamedPipeConnection>();
 		private NamedPipeServerStream m_Listener;
+		private Thread m_ListenThread;
 		private volatile bool m_Stopped;
 
 		/// <summary>
@@ -29,12 +30,14 @@ namespace IxneVia.BL.Communication
 		public void Start()
 		{
 			m_Stopped = false;
-			new Thread(Listen) { IsBackground = true }.Start();
+			m_ListenThread = new Thread(Listen) { IsBackground = true };
+			m_ListenThread.Start();
 		}
 
 		/// <summary>
-		/// Closes the listener and every connection. It does not wait for the server's threads, so
-		/// a message handler may call it.
+		/// Closes the listener and every connection, and waits for the listener to end, so that no
+		/// closed wait for a client still completes while the process exits (under Mono, exiting then
+		/// can hang). It does not wait for the readers, so a message handler may call it.
 		/// </summary>
 		public void Stop()
 		{
@@ -44,6 +47,11 @@ namespace IxneVia.BL.Communication
 				m_Listener?.Dispose();
 				m_Connections.ForEach(i_Connection => i_Connection.Close());
 				m_Connections.Clear();
+			}
+
+			if (m_ListenThread != null && m_ListenThread != Thread.CurrentThread)
+			{
+				m_ListenThread.Join();
 			}
 		}
 
