@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
@@ -19,6 +20,7 @@ namespace LorreTo.Tests
 	internal sealed class Helper : IDisposable
 	{
 		private readonly BlockingCollection<PipeMessageArgs> m_Messages = new BlockingCollection<PipeMessageArgs>();
+		private readonly List<Process> m_Processes = new List<Process>();
 		private NamedPipeConnection m_Connection;
 
 		/// <summary>
@@ -54,7 +56,10 @@ namespace LorreTo.Tests
 			return root;
 		}
 
-		public static Process Run(string i_File, string i_Args, string i_SysRoot = "")
+		/// <summary>
+		/// Starts a process that ends, if it has not, with this object.
+		/// </summary>
+		public Process Run(string i_File, string i_Args, string i_SysRoot = "")
 		{
 			bool onMono = Type.GetType("Mono.Runtime") != null && i_File.EndsWith(".exe");
 			ProcessStartInfo startInfo = new ProcessStartInfo(onMono ? "mono" : i_File, (onMono ? "\"" + i_File + "\" " : "") + i_Args)
@@ -62,7 +67,8 @@ namespace LorreTo.Tests
 				UseShellExecute = false
 			};
 			startInfo.EnvironmentVariables["STUB_SYSROOT"] = i_SysRoot;
-			return Process.Start(startInfo);
+			m_Processes.Add(Process.Start(startInfo));
+			return m_Processes[m_Processes.Count - 1];
 		}
 
 		public void Start(string i_Args = "", string i_SysRoot = "")
@@ -142,9 +148,12 @@ namespace LorreTo.Tests
 
 		public void Dispose()
 		{
-			if (Process != null && !Process.HasExited)
+			foreach (Process process in m_Processes)
 			{
-				Process.Kill();
+				if (!process.HasExited)
+				{
+					process.Kill();
+				}
 			}
 		}
 	}

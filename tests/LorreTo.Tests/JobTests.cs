@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using IxneVia.Client.CommonUtils.Logging;
@@ -82,26 +83,18 @@ namespace LorreTo.Tests
 		public void ProcessReport_RanksABusyProcessAboveAnIdleOne()
 		{
 			using (Helper helper = new Helper())
-			using (System.Diagnostics.Process busy = Helper.Run("sh", "-c \"exec yes > /dev/null\""))
-			using (System.Diagnostics.Process idle = Helper.Run("sleep", "60"))
 			{
-				try
-				{
-					helper.Start();
-					helper.Connect();
-					helper.Send("StartQueryingProcesses", 500);
-					JToken[] top = JObject.Parse((string)helper.WaitFor("OnProcessUsageInfoReady").Args[0])["TopCpuUsage"].ToArray();
+				Process busy = helper.Run("sh", "-c \"exec yes > /dev/null\"");
+				Process idle = helper.Run("sleep", "60");
+				helper.Start();
+				helper.Connect();
+				helper.Send("StartQueryingProcesses", 500);
+				JToken[] top = JObject.Parse((string)helper.WaitFor("OnProcessUsageInfoReady").Args[0])["TopCpuUsage"].ToArray();
 
-					int busyRank = Array.FindIndex(top, x => (int)x["Id"] == busy.Id);
-					Assert.InRange(busyRank, 0, 9);
-					Assert.True((double)top[busyRank]["PrecentProcessorTime"] > 50);
-					Assert.DoesNotContain(top.Take(busyRank), x => (int)x["Id"] == idle.Id);
-				}
-				finally
-				{
-					busy.Kill();
-					idle.Kill();
-				}
+				int busyRank = Array.FindIndex(top, x => (int)x["Id"] == busy.Id);
+				Assert.InRange(busyRank, 0, 9);
+				Assert.True((double)top[busyRank]["PrecentProcessorTime"] > 50);
+				Assert.DoesNotContain(top.Take(busyRank), x => (int)x["Id"] == idle.Id);
 			}
 		}
 
@@ -109,8 +102,8 @@ namespace LorreTo.Tests
 		public void Watchdog_EndsTheHelperWhenTheDockEnds()
 		{
 			using (Helper helper = new Helper())
-			using (System.Diagnostics.Process dock = Helper.Run("sleep", "60"))
 			{
+				Process dock = helper.Run("sleep", "60");
 				helper.Start("-p " + dock.Id);
 				Assert.True(Helper.WaitUntil(() => helper.Log.Contains("Starting watchdog: " + dock.Id)));
 				dock.Kill();
@@ -123,22 +116,15 @@ namespace LorreTo.Tests
 		public void HwPerfMode_LogsBusyProcesses_UntilTheDockEnds()
 		{
 			using (Helper helper = new Helper())
-			using (System.Diagnostics.Process dock = Helper.Run("sleep", "60"))
-			using (System.Diagnostics.Process busy = Helper.Run("sh", "-c \"exec yes > /dev/null\""))
 			{
-				try
-				{
-					helper.Start("-t hw-perf -p " + dock.Id);
-					string monitorLog = Path.Combine(helper.Folder, "ProcessMonitor.log");
-					Assert.True(Helper.WaitUntil(() => File.ReadAllLines(monitorLog).Any(x => x.Contains(" " + busy.Id + " yes "))));
-					dock.Kill();
-					Assert.True(helper.Process.WaitForExit(15000));
-					Assert.Contains("Stopping monitor.", helper.Log);
-				}
-				finally
-				{
-					busy.Kill();
-				}
+				Process dock = helper.Run("sleep", "60");
+				Process busy = helper.Run("sh", "-c \"exec yes > /dev/null\"");
+				helper.Start("-t hw-perf -p " + dock.Id);
+				string monitorLog = Path.Combine(helper.Folder, "ProcessMonitor.log");
+				Assert.True(Helper.WaitUntil(() => File.ReadAllLines(monitorLog).Any(x => x.Contains(" " + busy.Id + " yes "))));
+				dock.Kill();
+				Assert.True(helper.Process.WaitForExit(15000));
+				Assert.Contains("Stopping monitor.", helper.Log);
 			}
 		}
 
