@@ -38,8 +38,6 @@ namespace OpenHardwareMonitor.Hardware
 
 	public interface IComputer
 	{
-		void Accept(IVisitor i_Visitor);
-
 		void Traverse(IVisitor i_Visitor);
 	}
 

@@ -73,8 +73,7 @@ namespace LorreTo.Tests
 				Assert.Equal(64, (int)report["BatteriesInfo"][0]["PercentageLeft"]);
 
 				helper.Send("StopQueryingHardware");
-				helper.Send("Ping");
-				Assert.NotNull(helper.WaitFor("Pong"));
+				helper.WaitFor("OnSystemHardwareInfoReady", 1000); // a report already on its way
 				Assert.Null(helper.WaitFor("OnSystemHardwareInfoReady", 2000));
 			}
 		}
