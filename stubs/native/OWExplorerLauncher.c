@@ -32,7 +32,7 @@ int SetLogFilePath(const uint16_t *folder)
 /* Name, CPU ticks (utime + stime) and resident pages from /proc/<pid>/stat. */
 static int read_process(int pid, char *name, size_t name_size, unsigned long long *ticks, long *rss_pages)
 {
-	char path[64], text[4096], *open, *close;
+	char path[64], text[4096], *name_start, *name_end;
 	unsigned long long utime, stime;
 	size_t length;
 	FILE *file;
@@ -45,13 +45,13 @@ static int read_process(int pid, char *name, size_t name_size, unsigned long lon
 	length = fread(text, 1, sizeof text - 1, file);
 	fclose(file);
 	text[length] = 0;
-	open = strchr(text, '(');
-	close = strrchr(text, ')');
-	if (open == NULL || close == NULL || sscanf(close + 2, "%*c %*d %*d %*d %*d %*d %*u %*u %*u %*u %*u %llu %llu %*d %*d %*d %*d %*d %*d %*u %*u %ld", &utime, &stime, rss_pages) != 3)
+	name_start = strchr(text, '(');
+	name_end = strrchr(text, ')');
+	if (name_start == NULL || name_end == NULL || sscanf(name_end + 2, "%*c %*d %*d %*d %*d %*d %*u %*u %*u %*u %*u %llu %llu %*d %*d %*d %*d %*d %*d %*u %*u %ld", &utime, &stime, rss_pages) != 3)
 	{
 		return 0;
 	}
-	snprintf(name, name_size, "%.*s", (int)(close - open - 1), open + 1);
+	snprintf(name, name_size, "%.*s", (int)(name_end - name_start - 1), name_start + 1);
 	*ticks = utime + stime;
 	return 1;
 }
