@@ -33,8 +33,8 @@ namespace LorreTo.Model
 			get
 			{
 
-				// Reorders only the ten CPU-top entries by descending private working set.
-				var sortedByCpu = new List<ProcessInfo>(TopCpuUsage);
+				// Reorders all processes by descending private working set.
+				var sortedByCpu = new List<ProcessInfo>(Processes);
 				sortedByCpu.Sort((x, y) => x.PrivateWorkingSet < y.PrivateWorkingSet ? 1 : x.PrivateWorkingSet > y.PrivateWorkingSet ? -1 : 0);
 
 				return sortedByCpu.Take(10).ToList();

@@ -79,16 +79,21 @@ namespace LorreTo.Tests
 		}
 
 		[Fact]
-		public void ProcessReport_RanksABusyProcessAboveAnIdleOne()
+		public void ProcessReport_RanksABusyProcessAboveAnIdleOne_AndAnIdleLargeOneFirstByMemory()
 		{
 			using (Helper helper = new Helper())
 			{
 				Process busy = helper.Run("sh", "-c \"exec yes > /dev/null\"");
 				Process idle = helper.Run("sleep", "60");
+				string ready = Path.Combine(helper.Folder, "ready");
+				Process large = helper.Run("python3", "-c \"import time; b = b'x' * (256 << 20); open('" + ready + "', 'w'); time.sleep(60)\"");
+				Assert.True(Helper.WaitUntil(() => File.Exists(ready)));
 				helper.Start();
 				helper.Connect();
 				helper.Send("StartQueryingProcesses", 500);
-				JToken[] top = JObject.Parse((string)helper.WaitFor("OnProcessUsageInfoReady").Args[0])["TopCpuUsage"].ToArray();
+				JObject report = JObject.Parse((string)helper.WaitFor("OnProcessUsageInfoReady").Args[0]);
+				Assert.Equal(large.Id, (int)report["TopMemoryUsage"][0]["Id"]);
+				JToken[] top = report["TopCpuUsage"].ToArray();
 
 				int busyRank = Array.FindIndex(top, x => (int)x["Id"] == busy.Id);
 				Assert.InRange(busyRank, 0, 9);

@@ -140,14 +140,14 @@ namespace LorreTo.Tests
 		}
 
 		[Fact]
-		public void ProcessUsage_TopCpuIsTheFirstTen_TopMemoryOrdersThoseByWorkingSet()
+		public void ProcessUsage_TopCpuIsTheFirstTen_TopMemoryRanksAllByWorkingSet()
 		{
 			ProcessUsageInfo usage = new ProcessUsageInfo
 			{
-				Processes = Enumerable.Range(1, 12).Select(x => new ProcessInfo { Id = x, PrivateWorkingSet = (ulong)(x % 4) }).ToList()
+				Processes = Enumerable.Range(1, 12).Select(x => new ProcessInfo { Id = x, PrivateWorkingSet = (ulong)x }).ToList()
 			};
 			Assert.Equal(Enumerable.Range(1, 10), usage.TopCpuUsage.Select(x => x.Id));
-			Assert.Equal(new[] { 3, 7, 2, 6, 10, 1, 5, 9, 4, 8 }, usage.TopMemoryUsage.Select(x => x.Id));
+			Assert.Equal(Enumerable.Range(3, 10).Reverse(), usage.TopMemoryUsage.Select(x => x.Id));
 		}
 
 		[Fact]
