@@ -45,10 +45,11 @@ namespace LorreTo.Helpers
 		public static string GetActivePowerPlanName () {
 			var pActiveSchemeGuid = IntPtr.Zero;
             // The API allocates the GUID that this pointer refers to. It is copied out by value
-            // below.
+            // below, then freed (FreeHGlobal is LocalFree).
             PowerGetActiveScheme(IntPtr.Zero, ref pActiveSchemeGuid);
 			var activeSchemeGuid =
 							(Guid)Marshal.PtrToStructure(pActiveSchemeGuid, typeof(Guid));
+			Marshal.FreeHGlobal(pActiveSchemeGuid);
 
 			var name = ReadFriendlyName(activeSchemeGuid);
 			return name;
