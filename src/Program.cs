@@ -43,13 +43,14 @@ namespace LorreTo
 
 			// These defaults stay in place if parsing fails or throws.
 			var options = new BenchmarkingCommandLine();
+			string parseWarning = null;
 
 			try
 			{
 				Parser.Default
 					.ParseArguments<BenchmarkingCommandLine>(args)
 					.WithParsed(x => options = x)
-					.WithNotParsed(x => s_Logger.LogWarning("Failed to parse benchmarking cmd line args " + x));
+					.WithNotParsed(x => parseWarning = "Failed to parse benchmarking cmd line args " + x);
 			}
 			catch
 			{
@@ -59,6 +60,10 @@ namespace LorreTo
 			// Logging starts only after parsing, because the log folder comes from the command
 			// line.
 			InitLogging(options.LogFolder);
+			if (parseWarning != null)
+			{
+				s_Logger.LogWarning(parseWarning);
+			}
 			s_Logger.LogInfo("Lorreto started from: " + Assembly.GetCallingAssembly().Location);
 			s_Logger.LogInfo("Command line: " + string.Join(" ", args));
 
