@@ -227,7 +227,12 @@ namespace LorreTo
                             if (((AbstractHarddrive) hddInfo.Hardware).driveInfos.Length == 0)
                             {
                                 s_Logger.LogWarning("Could not get drive info for: " + hddInfo.Name);
-                                s_Hardware.Remove(hddInfo);
+                                // Not while a report is serialized or the NICs are sampled.
+                                lock (_sync)
+                                lock (NicsLock)
+                                {
+                                    s_Hardware.Remove(hddInfo);
+                                }
                                 continue;
                             }
 
