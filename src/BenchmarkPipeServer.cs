@@ -95,11 +95,11 @@ namespace LorreTo
 
         private class DockBenchmarkingApi : IDockBenchmarkingAPI
         {
-            private BenchmarkPipeServer s_BenchmarkPipeServer;
+            private BenchmarkPipeServer m_BenchmarkPipeServer;
 
             public DockBenchmarkingApi(BenchmarkPipeServer i_BenchmarkPipeServer)
             {
-                s_BenchmarkPipeServer = i_BenchmarkPipeServer;
+                m_BenchmarkPipeServer = i_BenchmarkPipeServer;
             }
 
             public void StartQueryingHardware(int i_Interval)
@@ -129,12 +129,12 @@ namespace LorreTo
             {
                 s_Logger.LogInfo("Received a request to kill myself.");
                 Program.ShouldStop = true;
-                s_BenchmarkPipeServer.Stop();
+                m_BenchmarkPipeServer.Stop();
             }
 
             public void Ping()
             {
-                s_BenchmarkPipeServer.BenchmarkToDockApi.Pong();
+                m_BenchmarkPipeServer.BenchmarkToDockApi.Pong();
             }
 
             public void Pong()

@@ -129,7 +129,7 @@ namespace LorreTo
 			CancellationTokenSource cts = new CancellationTokenSource();
 			CancellationToken ct = cts.Token;
 			
-			var ixneviaProcess = GetIxneviaProcessId(ixneviaPID);
+			var ixneviaProcess = GetIxneviaProcess(ixneviaPID);
 
 			if (ixneviaProcess != null)
 			{
@@ -207,7 +207,7 @@ namespace LorreTo
 		/// or less. Any exception returns null, including a PID that isn't running, and then no
 		/// name lookup happens.
 		/// </summary>
-		private static Process GetIxneviaProcessId(int ixneviaPID)
+		private static Process GetIxneviaProcess(int ixneviaPID)
 		{
 			try
 			{

@@ -25,20 +25,20 @@ namespace LorreTo.Helpers
 			// The buffer is 1024 bytes, which is 512 UTF-16 characters. The name is read back as a
 			// null-terminated Unicode string.
 			var sizeName = (uint)1024;
-			var pSizeName = Marshal.AllocHGlobal((int)sizeName);
+			var pName = Marshal.AllocHGlobal((int)sizeName);
 
 			try
 			{
 				PowerReadFriendlyName(IntPtr.Zero, ref schemeGuid, 
 				                                 IntPtr.Zero, IntPtr.Zero, 
-				                                 pSizeName, ref sizeName);
+				                                 pName, ref sizeName);
 
-				return Marshal.PtrToStringUni(pSizeName);
+				return Marshal.PtrToStringUni(pName);
 			}
 			finally
 			{
 				// The buffer is freed even if the read throws.
-				Marshal.FreeHGlobal(pSizeName);
+				Marshal.FreeHGlobal(pName);
 			}
 		}
 

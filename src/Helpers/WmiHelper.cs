@@ -131,20 +131,20 @@ namespace LorreTo.Helpers
 				return TotalRamForGpu[gpuName];
 
 			uint ram = 0;
-			using (ManagementObjectSearcher mosBeforeQuery = new ManagementObjectSearcher(
+			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
 				string.Format("select AdapterRAM from Win32_VideoController where Name LIKE '%{0}%'", EscapeWql(gpuName))))
-			using (ManagementObjectCollection collectionBeforeQuery = mosBeforeQuery.Get())
+			using (ManagementObjectCollection collection = searcher.Get())
 			{
-				foreach (ManagementObject mo in collectionBeforeQuery)
+				foreach (ManagementObject mo in collection)
 				{
 					try
 					{
-						uint? _ram = (uint?)mo.Properties["AdapterRAM"].Value;
+						uint? adapterRam = (uint?)mo.Properties["AdapterRAM"].Value;
 
-						if (_ram == null)
+						if (adapterRam == null)
 							continue;
 
-						ram = _ram.Value / (1024 * 1024);
+						ram = adapterRam.Value / (1024 * 1024);
 						break;
 					}
 					catch { continue; }
@@ -166,19 +166,19 @@ namespace LorreTo.Helpers
 				return MaxClockSpeedForCpu[cpuName];
 
 			double? clockSpeed = null;
-			using (ManagementObjectSearcher mosBeforeQuery = new ManagementObjectSearcher(
+			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
 				string.Format("select MaxClockSpeed from Win32_Processor where Name LIKE '%{0}%'", EscapeWql(cpuName))))
-			using (ManagementObjectCollection collectionBeforeQuery = mosBeforeQuery.Get())
+			using (ManagementObjectCollection collection = searcher.Get())
 			{
-				foreach (ManagementObject mo in collectionBeforeQuery)
+				foreach (ManagementObject mo in collection)
 				{
 					try 
 					{
-						double _clockSpeed;
-						if (!double.TryParse(mo.Properties["MaxClockSpeed"].Value.ToString(), out _clockSpeed))
+						double parsedClockSpeed;
+						if (!double.TryParse(mo.Properties["MaxClockSpeed"].Value.ToString(), out parsedClockSpeed))
 							continue;
 
-						clockSpeed = _clockSpeed;
+						clockSpeed = parsedClockSpeed;
 						break;
 					}
 					catch { }
@@ -206,10 +206,10 @@ namespace LorreTo.Helpers
 
 		private static int? GetNumOfMemoryModules()
 		{
-			using (ManagementObjectSearcher mosBeforeQuery = new ManagementObjectSearcher("select MemoryType from Win32_PhysicalMemory"))
-			using (ManagementObjectCollection collectionBeforeQuery = mosBeforeQuery.Get())
+			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select MemoryType from Win32_PhysicalMemory"))
+			using (ManagementObjectCollection collection = searcher.Get())
 			{
-				return collectionBeforeQuery.Count;
+				return collection.Count;
 			}
 		}
 	}

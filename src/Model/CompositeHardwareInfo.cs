@@ -74,17 +74,17 @@ namespace LorreTo.Model
 					var batteries = new List<BatteryInfo>();
 					using (var win32Bat = new System.Management.ManagementClass("Win32_Battery"))
 					using (var collection = win32Bat.GetInstances())
-						foreach (System.Management.ManagementBaseObject strt in collection)
+						foreach (System.Management.ManagementBaseObject battery in collection)
 							try {
 								// An EstimatedRunTime above 10000 is reported as an unknown time
 								// (null) rather than as minutes.
-								var estimatedTime = System.Convert.ToInt32(strt["EstimatedRunTime"]);
+								var estimatedTime = System.Convert.ToInt32(battery["EstimatedRunTime"]);
 								batteries.Add(new BatteryInfo
 								{
-									Name = System.Convert.ToString(strt["Caption"]),
-									Status = System.Convert.ToInt32(strt["BatteryStatus"]),
+									Name = System.Convert.ToString(battery["Caption"]),
+									Status = System.Convert.ToInt32(battery["BatteryStatus"]),
 									TimeRemaining = estimatedTime > 10000? null: (int?)estimatedTime,
-									PercentageLeft = System.Convert.ToInt32(strt["EstimatedChargeRemaining"])
+									PercentageLeft = System.Convert.ToInt32(battery["EstimatedChargeRemaining"])
 								});
 							} catch (System.Exception e) {
 								LorreTo.BenchmarkingManager.Logger.LogError("Error while populating battery: ", e);

@@ -34,10 +34,10 @@ namespace LorreTo.Model
 			{
 
 				// Reorders all processes by descending private working set.
-				var sortedByCpu = new List<ProcessInfo>(Processes);
-				sortedByCpu.Sort((x, y) => x.PrivateWorkingSet < y.PrivateWorkingSet ? 1 : x.PrivateWorkingSet > y.PrivateWorkingSet ? -1 : 0);
+				var sortedByMemory = new List<ProcessInfo>(Processes);
+				sortedByMemory.Sort((x, y) => x.PrivateWorkingSet < y.PrivateWorkingSet ? 1 : x.PrivateWorkingSet > y.PrivateWorkingSet ? -1 : 0);
 
-				return sortedByCpu.Take(10).ToList();
+				return sortedByMemory.Take(10).ToList();
 			}
 		}
 	}
