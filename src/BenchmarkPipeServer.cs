@@ -1,4 +1,3 @@
-using LorreTo;
 using IxneVia.BL.Communication;
 using IxneVia.BL.Interfaces;
 using IxneVia.Client.CommonUtils.Logging;
@@ -75,9 +74,7 @@ namespace LorreTo
                 {
                     // Copies the argument array before invoking; null stays null for parameterless
                     // methods.
-                    var args = ((object[])rpcMessage.Args == null)
-                        ? null
-                        : ((object[])rpcMessage.Args).ToArray();
+                    var args = rpcMessage.Args?.ToArray();
                     // Looks up the method by trimmed name on DockBenchmarkingApi; an unknown name
                     // or wrong arguments throws and is logged as a bad message.
                     s_DockBenchmarkingAPI.GetType().GetMethod(rpcMessage.MethodName.Trim())

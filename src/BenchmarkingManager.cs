@@ -163,7 +163,7 @@ namespace LorreTo
                 s_MyComputer.RAMEnabled = !s_GpuOnlyMode;
                 // GPU sensors are skipped when an AMD GPU is present, except in GPU-only mode
                 // where they are always enabled.
-                s_MyComputer.GPUEnabled = s_GpuOnlyMode || !IxneVia.Client.CommonUtils.SharedFramework.GpusInfo.HasAmdGpu;
+                s_MyComputer.GPUEnabled = s_GpuOnlyMode || !GpusInfo.HasAmdGpu;
                 s_MyComputer.HDDEnabled = !s_GpuOnlyMode;
 
                 // NICs are added once here from interfaces that are up, excluding loopback and

@@ -170,7 +170,6 @@ namespace LorreTo
 				// The name carries this process's ID so only this instance is signalled. "Global\"
 				// makes it visible across sessions.
 				var eventName = $@"Global\Ixnevia.Benchmark.Stop.{curProcessId}";
-				bool _;
 				var waitHandleSecurity = new EventWaitHandleSecurity();
 				// Grants everyone full access so a process under another account can open and set
 				// the event.
@@ -239,7 +238,7 @@ namespace LorreTo
 		{
 			if (i_UnhandledExceptionEventArgs.ExceptionObject is Exception ex)
 			{
-				s_Logger.LogError("CurrentDomainOnUnhandledException: " + ex?.ToString());
+				s_Logger.LogError("CurrentDomainOnUnhandledException: " + ex.ToString());
 			}
 			else
 			{

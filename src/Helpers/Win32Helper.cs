@@ -24,7 +24,7 @@ namespace LorreTo.Helpers
 		{
 			// The buffer is 1024 bytes, which is 512 UTF-16 characters. The name is read back as a
 			// null-terminated Unicode string.
-			var sizeName = (uint)1024;
+			uint sizeName = 1024;
 			var pName = Marshal.AllocHGlobal((int)sizeName);
 
 			try
@@ -51,8 +51,7 @@ namespace LorreTo.Helpers
 							(Guid)Marshal.PtrToStructure(pActiveSchemeGuid, typeof(Guid));
 			Marshal.FreeHGlobal(pActiveSchemeGuid);
 
-			var name = ReadFriendlyName(activeSchemeGuid);
-			return name;
+			return ReadFriendlyName(activeSchemeGuid);
 		}
 	}
 }

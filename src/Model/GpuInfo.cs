@@ -12,10 +12,9 @@ namespace LorreTo.Model
 			get
 			{
 				// Highest Max among clocks whose name contains "GPU Core". Null when none match.
-				var maxClock = Clocks
+				return Clocks
 					.Where(x => x.Name.Contains("GPU Core"))
 					.Max(x => x.Max);
-				return maxClock.HasValue ? maxClock.Value : (double?)null;
 			}
 		}
 
@@ -24,10 +23,9 @@ namespace LorreTo.Model
 			get
 			{
 				// Same rule as above, over clocks named "GPU Memory".
-				var maxClock = Clocks
+				return Clocks
 					.Where(x => x.Name.Contains("GPU Memory"))
 					.Max(x => x.Max);
-				return maxClock.HasValue ? maxClock.Value : (double?)null;
 			}
 		}
 	}

@@ -18,11 +18,10 @@ namespace LorreTo.Utils
 
 			foreach (var prop in properties.Where(i_Prop => i_Prop.PropertyType == typeof(List<SensorInfo>)))
 			{
-				var prop1 = prop;
 				prop.ShouldSerialize = i_Obj =>
 				{
 					// Reads the value through reflection on i_Type by property name.
-					var collection = (List<SensorInfo>)i_Type.GetProperty(prop1.PropertyName).GetValue(i_Obj, null);
+					var collection = (List<SensorInfo>)i_Type.GetProperty(prop.PropertyName).GetValue(i_Obj, null);
 					return collection != null && collection.Any(); // Avoid empty lists in result JSON
 				};
 			}
