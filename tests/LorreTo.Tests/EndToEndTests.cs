@@ -9,9 +9,9 @@ using Xunit;
 namespace LorreTo.Tests
 {
 	/// <summary>
-	/// One test a job, through the helper as the dock drives it.
+	/// LorreTo in each of its modes, driven as its callers drive it.
 	/// </summary>
-	public class JobTests
+	public class EndToEndTests
 	{
 		private const string k_NvidiaCard = "sys/class/drm/card0/device/";
 
