@@ -126,9 +126,6 @@ namespace LorreTo
 		/// </summary>
 		private static void StartIxneviaWatchDog(int ixneviaPID)
 		{
-			CancellationTokenSource cts = new CancellationTokenSource();
-			CancellationToken ct = cts.Token;
-			
 			var ixneviaProcess = GetIxneviaProcess(ixneviaPID);
 
 			if (ixneviaProcess != null)
